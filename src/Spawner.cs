@@ -82,7 +82,7 @@ class Spawner
             ProcessStartInfo pi = new ProcessStartInfo(executable);
             // Starting from the program's own folder lets relative paths inside it resolve there.
             pi.WorkingDirectory = fi.DirectoryName;
-            Process toLaunch = Process.Start(pi);
+            Process.Start(pi);
         }
         catch (Exception ex)
         {
